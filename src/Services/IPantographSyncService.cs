@@ -1,0 +1,16 @@
+using telmerel.PantographManager.Models;
+using System.Collections.Generic;
+
+namespace telmerel.PantographManager.Services;
+
+/// <summary>
+/// Detected issues during <see cref="IPantographSyncService.SyncAllAsync"/>.
+/// </summary>
+public record SyncConflict(
+    DesignEntry LocalEntry,
+    Dictionary<string, object?> WixData);
+
+/// <summary>
+/// Progress report from <see cref="IPantographSyncService.SyncAllAsync"/>.
+/// </summary>
+public record SyncProgress(int Processed, int Total, string? CurrentItem);
