@@ -115,8 +115,12 @@ public class App : Application
             options.UseSqlite($"Data Source={dbPath}"),
             ServiceLifetime.Singleton);
 
-        // HTTP client (for Wix API)
-        services.AddHttpClient("WixApi");
+        // HTTP client (for Wix API). WIX_API_BASE_URL, when set, sends its requests to another
+        // server, such as the stand-in under stubs/WixApi.
+        var wixApiBaseUrl = Environment.GetEnvironmentVariable("WIX_API_BASE_URL");
+        var wixApi = services.AddHttpClient("WixApi");
+        if (!string.IsNullOrEmpty(wixApiBaseUrl))
+            wixApi.AddHttpMessageHandler(() => new WixApiRedirectHandler(new Uri(wixApiBaseUrl)));
 
         // Services
         services.AddSingleton<ISettingsService, SettingsService>();
@@ -144,7 +148,7 @@ public class App : Application
         services.AddSingleton<SyncPageViewModel>();
 
         // Views
-        services.AddTransient<MainWindow>();
+        services.AddSingleton<MainWindow>();
         services.AddTransient<SettingsPage>();
         services.AddTransient<ScanPage>();
         services.AddTransient<DesignListPage>();
@@ -220,5 +224,20 @@ public class App : Application
         }
 
         await db.SaveChangesAsync();
+    }
+
+    /// <summary>
+    /// Sends each request addressed to www.wixapis.com to the given base address instead, keeping
+    /// its path and query.
+    /// </summary>
+    private sealed class WixApiRedirectHandler(Uri baseAddress) : System.Net.Http.DelegatingHandler
+    {
+        protected override Task<System.Net.Http.HttpResponseMessage> SendAsync(
+            System.Net.Http.HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (request.RequestUri is { Host: "www.wixapis.com" } uri)
+                request.RequestUri = new Uri(baseAddress, uri.PathAndQuery);
+            return base.SendAsync(request, cancellationToken);
+        }
     }
 }

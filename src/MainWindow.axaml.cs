@@ -69,9 +69,9 @@ public partial class MainWindow : Window
         };
     }
 
-    private void OnNavigationSelectionChanged(object? sender, NavigationViewSelectionChangedEventArgs e)
+    private void OnNavigationSelectionChanged(object? sender, FANavigationViewSelectionChangedEventArgs e)
     {
-        if (e.SelectedItem is NavigationViewItem item && item.Tag is Type pageType)
+        if (e.SelectedItem is FANavigationViewItem item && item.Tag is Type pageType)
         {
             _navigationService.Navigate(pageType);
         }
@@ -83,9 +83,9 @@ public partial class MainWindow : Window
     /// </summary>
     private void OnDragOver(object? sender, DragEventArgs e)
     {
-        if (e.Data.Contains(DataFormats.Files))
+        if (e.DataTransfer.Contains(DataFormat.File))
         {
-            var files = e.Data.GetFiles();
+            var files = e.DataTransfer.TryGetFiles();
             if (files?.Any(f => f.Name.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)) == true)
             {
                 e.DragEffects = DragDropEffects.Copy;
@@ -99,8 +99,8 @@ public partial class MainWindow : Window
 
     private async void OnDrop(object? sender, DragEventArgs e)
     {
-        if (!e.Data.Contains(DataFormats.Files)) return;
-        var files = e.Data.GetFiles();
+        if (!e.DataTransfer.Contains(DataFormat.File)) return;
+        var files = e.DataTransfer.TryGetFiles();
         if (files is null) return;
 
         // Non-zip files in a mixed drop are dropped silently; an empty result starts no import.

@@ -1,5 +1,8 @@
 namespace telmerel.PantographManager.Services;
 
+/// <summary>
+/// Stream overloads let callers read entries straight from zip archives without extracting them.
+/// </summary>
 public interface IMetadataExtractor
 {
     /// <summary>

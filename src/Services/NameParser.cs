@@ -89,7 +89,7 @@ public partial class NameParser : INameParser
 
         return new ParsedDesignName(
             PatternName: remaining,
-            DesignPlan: designPlan ?? "Unknown",
+            DesignerName: designPlan ?? "Unknown",
             ProductCode: productCode,
             Variant: variant
         );

@@ -207,7 +207,7 @@ public class WixSyncService : IWixSyncService
             && File.Exists(resolvedPath))
         {
             var mediaResult = await _wixMediaService.UploadImageAsync(
-                resolvedPath, ct: ct);
+                resolvedPath, cancellationToken: ct);
             local.WixMediaUrl = mediaResult.MediaUrl;
         }
 

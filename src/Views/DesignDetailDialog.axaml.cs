@@ -40,6 +40,15 @@ public partial class DesignDetailDialog : Window
         }
     }
 
+    private async void OnAssignedTagDoubleTapped(object? sender, TappedEventArgs e)
+    {
+        if (sender is ListBox lb && lb.SelectedItem is Tag tag &&
+            DataContext is DesignDetailViewModel vm)
+        {
+            await vm.RemoveTagCommand.ExecuteAsync(tag);
+        }
+    }
+
     private void OnSaveClick(object? sender, RoutedEventArgs e)
     {
         Close(true);
