@@ -111,8 +111,10 @@ public class App : Application
 
         // A singleton factory lets singleton services create short-lived contexts instead of
         // sharing one context across threads.
+        // Without pooling the last closed connection checkpoints the write-ahead log into the
+        // database file, which a migration bundle copies and replaces as a whole.
         services.AddDbContextFactory<PantographDbContext>(options =>
-            options.UseSqlite($"Data Source={dbPath}"),
+            options.UseSqlite($"Data Source={dbPath};Pooling=False"),
             ServiceLifetime.Singleton);
 
         // HTTP client (for Wix API). WIX_API_BASE_URL, when set, sends its requests to another
