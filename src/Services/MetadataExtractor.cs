@@ -166,7 +166,7 @@ public partial class MetadataExtractor : IMetadataExtractor
         // Zeigler comment format
         else if (IsZeiglerComment(commentLines))
         {
-            (author, designPlan) = ParseZeiglerComment(commentLines);
+            (designPlan, author) = ParseZeiglerComment(commentLines);
         }
         else
         {
