@@ -35,8 +35,10 @@ public partial class ScanPageViewModel : ObservableObject
     [RelayCommand]
     private void Scan()
     {
-        // The scan runs off the UI thread, and the command returns at once without waiting for it.
-        Task.Run(() => ScanAsyncInternal());
+        // The command returns at once without waiting for the scan. It starts on the UI thread, so
+        // the progress below posts its reports there in order, while the designs are read off the
+        // UI thread in the continuation.
+        ScanAsyncInternal();
     }
     
     private void ScanAsyncInternal()
