@@ -116,7 +116,9 @@ public partial class SyncPageViewModel : ObservableObject
                 // least 1 so the progress control never gets an empty range.
                 ProgressMax = p.Total > 0 ? p.Total : 1;
                 CurrentItemText = p.CurrentItem;
-                StatusText = $"Syncing {p.Processed}/{p.Total}...";
+                // Reports are posted, so the last ones can arrive after the result is shown; those
+                // leave the result in place.
+                if (IsSyncing) StatusText = $"Syncing {p.Processed}/{p.Total}...";
             });
             var result = await _syncService.FullSyncAsync(creds.CollectionId, progress, ct);
             PulledCount = result.Pulled;
@@ -158,7 +160,7 @@ public partial class SyncPageViewModel : ObservableObject
                 ProgressValue = p.Processed;
                 ProgressMax = p.Total > 0 ? p.Total : 1;
                 CurrentItemText = p.CurrentItem;
-                StatusText = $"Pushing {p.Processed}/{p.Total}...";
+                if (IsSyncing) StatusText = $"Pushing {p.Processed}/{p.Total}...";
             });
             var pushed = await _syncService.PushPendingAsync(creds.CollectionId, progress, ct);
             StatusText = $"Done. Pushed {pushed} items.";

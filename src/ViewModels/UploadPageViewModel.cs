@@ -75,7 +75,9 @@ public partial class UploadPageViewModel : ObservableObject
         {
             ProgressValue = p.Completed;
             CurrentItemText = $"{p.CurrentItem}: {p.Status}";
-            StatusText = $"Uploading {p.Completed}/{p.Total}...";
+            // Reports are posted, so the last ones can arrive after the result is shown; those
+            // leave the result in place.
+            if (IsUploading) StatusText = $"Uploading {p.Completed}/{p.Total}...";
 
             // Progress reports name an item only by pattern name, so the first queue row with that
             // name gets the status; a duplicate name leaves later rows unchanged.
