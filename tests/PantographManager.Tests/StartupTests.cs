@@ -26,6 +26,25 @@ public class StartupTests
     }
 
     [AvaloniaFact]
+    public async Task Start_again_seeds_nothing_more_and_rewrites_absolute_paths_relative()
+    {
+        var sourceDir = await TestEnv.ResetAsync();
+        var entry = TestEnv.AddDesign("Leaf Swirl", sourcePath: Path.Combine(sourceDir, "Leaf Swirl"),
+            preview: Path.Combine(sourceDir, "Leaf Swirl", "Leaf Swirl.png"));
+        int tagCount;
+        using (var db = TestEnv.Db())
+            tagCount = await db.Tags.CountAsync();
+
+        ((App)Avalonia.Application.Current!).OnFrameworkInitializationCompleted();
+        await TestEnv.WaitUntil(() => { using var db = TestEnv.Db(); return db.DesignEntries.Single().SourcePath == "Leaf Swirl"; });
+
+        using var check = TestEnv.Db();
+        Assert.Equal(Path.Combine("Leaf Swirl", "Leaf Swirl.png"), (await check.DesignEntries.SingleAsync()).PreviewImagePath);
+        Assert.Equal(5, await check.TagCategories.CountAsync());
+        Assert.Equal(tagCount, await check.Tags.CountAsync());
+    }
+
+    [AvaloniaFact]
     public async Task Navigation_shows_each_of_the_six_pages()
     {
         await TestEnv.ResetAsync();
