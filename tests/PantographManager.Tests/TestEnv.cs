@@ -50,6 +50,8 @@ public static class TestEnv
         var config = AppContext.BaseDirectory.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
         var stubDll = Path.Combine(RepoRoot, "stubs", "WixApi", "bin", config, "net10.0", "WixApi.dll");
         _stub = Process.Start(new ProcessStartInfo("dotnet", [stubDll, "--urls", StubBaseUrl]) { RedirectStandardOutput = true });
+        // Its request log is read and dropped, so a full pipe never stalls it.
+        _stub!.BeginOutputReadLine();
         AppDomain.CurrentDomain.ProcessExit += (_, _) => _stub?.Kill();
     }
 

@@ -54,7 +54,7 @@ public class WixJobTests
     }
 
     [AvaloniaFact]
-    public async Task Upload_refused_by_wix_marks_the_design_failed_and_cancel_stops_the_batch()
+    public async Task Upload_refused_by_wix_marks_the_design_failed_and_cancel_stops_between_designs()
     {
         await TestEnv.ResetAsync();
         var settings = TestEnv.Get<ISettingsService>();
@@ -68,15 +68,14 @@ public class WixJobTests
         Assert.Equal(UploadStatus.Failed, failed.UploadStatus);
         Assert.StartsWith("Wix create failed (Unauthorized)", failed.ErrorMessage);
 
+        // Cancel once the first design is done, as the page's Cancel does between designs.
         await TestEnv.ResetAsync();
-        TestEnv.AddDesign("One");
-        TestEnv.AddDesign("Two");
-        await page.LoadPendingAsync();
-        var upload = page.StartUploadCommand.ExecuteAsync(null);
-        page.CancelUploadCommand.Execute(null);
-        await upload;
-        Assert.Equal("Upload cancelled.", page.StatusText);
-        Assert.DoesNotContain(await TestEnv.WixItemsAsync(), i => i.Data.GetProperty("patternName").GetString() == "Two");
+        var designs = new[] { TestEnv.AddDesign("One"), TestEnv.AddDesign("Two") };
+        using var cts = new CancellationTokenSource();
+        var progress = new CancelAfterFirst(cts);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() =>
+            TestEnv.Get<IUploadOrchestrator>().UploadDesignsAsync(designs, progress, cts.Token));
+        Assert.Equal(["One"], (await TestEnv.WixItemsAsync()).Select(i => i.Data.GetProperty("patternName").GetString()));
     }
 
     [AvaloniaFact]
@@ -237,5 +236,13 @@ public class WixJobTests
         await page.DeleteBothCommand.ExecuteAsync(null);
         Assert.DoesNotContain(page.Designs, d => d.PatternName == "Rose Garden");
         Assert.DoesNotContain(await TestEnv.WixItemsAsync(), i => i.Data.GetProperty("patternName").GetString() == "Rose Garden");
+    }
+
+    private sealed class CancelAfterFirst(CancellationTokenSource cts) : IProgress<UploadProgress>
+    {
+        public void Report(UploadProgress value)
+        {
+            if (value.Status == "Done") cts.Cancel();
+        }
     }
 }
