@@ -32,6 +32,22 @@ public class SettingsTests
     }
 
     [AvaloniaFact]
+    public async Task Cancelled_pickers_of_browse_and_import_zip_change_nothing()
+    {
+        var sourceDir = await TestEnv.ResetAsync();
+        var window = TestEnv.Get<MainWindow>();
+        window.Show();
+        var page = NewPage();
+        page.SourceDirectory = "/kept";
+        await page.BrowseSourceDirectoryCommand.ExecuteAsync(null);
+        Assert.Equal("/kept", page.SourceDirectory);
+
+        await TestEnv.Get<MainWindowViewModel>().ImportZipCommand.ExecuteAsync(null);
+        Assert.Empty(Directory.GetFiles(sourceDir));
+        window.Hide();
+    }
+
+    [AvaloniaFact]
     public async Task Test_connection_reports_the_item_count_a_wrong_key_and_swapped_ids()
     {
         await TestEnv.ResetAsync();

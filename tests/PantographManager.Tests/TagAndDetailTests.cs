@@ -1,4 +1,10 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using telmerel.PantographManager.Views;
 using Microsoft.EntityFrameworkCore;
 using telmerel.PantographManager.Models;
 using telmerel.PantographManager.ViewModels;
@@ -43,6 +49,64 @@ public class TagAndDetailTests
         Assert.Empty(detail.AssignedTags);
         using var db = TestEnv.Db();
         Assert.False(await db.DesignTags.AnyAsync());
+    }
+
+    [AvaloniaFact]
+    public async Task Double_clicking_a_library_row_opens_the_detail_and_the_list_reloads_after_it_closes()
+    {
+        await TestEnv.ResetAsync();
+        TestEnv.AddDesign("Leaf Swirl", "Unknown");
+        var window = TestEnv.Get<MainWindow>();
+        window.Show();
+        TestEnv.Get<Services.INavigationService>().Navigate<DesignListPage>();
+        var page = TestEnv.Get<DesignListPageViewModel>();
+        await TestEnv.WaitUntil(() => window.GetVisualDescendants().OfType<DataGridRow>().Any());
+
+        // A click selects the row; the grid's double-tap is raised from that click's pointer.
+        var grid = window.GetVisualDescendants().OfType<DataGrid>().First();
+        PointerEventArgs? press = null;
+        grid.AddHandler(InputElement.PointerPressedEvent, (_, e) => press = e, handledEventsToo: true);
+        var point = grid.GetVisualDescendants().OfType<DataGridRow>().First().TranslatePoint(new Point(120, 10), window)!.Value;
+        window.MouseDown(point, MouseButton.Left);
+        window.MouseUp(point, MouseButton.Left);
+        grid.RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, press!));
+        await TestEnv.WaitUntil(() => window.OwnedWindows.OfType<DesignDetailDialog>().Any());
+        var dialog = window.OwnedWindows.OfType<DesignDetailDialog>().Single();
+        var detail = (DesignDetailViewModel)dialog.DataContext!;
+        detail.DesignerName = "Jane Doe";
+        await detail.SaveCommand.ExecuteAsync(null);
+        dialog.Close();
+
+        await TestEnv.WaitUntil(() => page.Designs.SingleOrDefault()?.DesignerName == "Jane Doe");
+        window.Hide();
+    }
+
+    [AvaloniaFact]
+    public async Task Double_clicking_a_tag_in_the_dialog_assigns_it_and_again_removes_it()
+    {
+        await TestEnv.ResetAsync();
+        var entry = TestEnv.AddDesign("Leaf Swirl");
+        var detail = TestEnv.Get<DesignDetailViewModel>();
+        await detail.LoadDesignAsync(entry.Id);
+        var dialog = new DesignDetailDialog(detail);
+        dialog.Show();
+
+        void DoubleClick(string text)
+        {
+            var item = dialog.GetVisualDescendants().OfType<ListBoxItem>().First(i => (i.DataContext as Tag)?.Name == text);
+            var point = item.TranslatePoint(new Point(8, 8), dialog)!.Value;
+            for (var i = 0; i < 2; i++)
+            {
+                dialog.MouseDown(point, MouseButton.Left);
+                dialog.MouseUp(point, MouseButton.Left);
+            }
+        }
+
+        DoubleClick("abstract");
+        await TestEnv.WaitUntil(() => detail.AssignedTags.Any(t => t.Name == "abstract"));
+        DoubleClick("abstract");
+        await TestEnv.WaitUntil(() => detail.AssignedTags.Count == 0);
+        dialog.Close();
     }
 
     private static async Task<TagManagerPageViewModel> TagManager(string? category = null)
