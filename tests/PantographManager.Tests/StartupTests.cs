@@ -45,12 +45,13 @@ public class StartupTests
     }
 
     [AvaloniaFact]
-    public async Task Navigation_shows_each_of_the_six_pages()
+    public async Task Navigation_opens_on_the_library_with_credentials_and_shows_each_of_the_six_pages()
     {
         await TestEnv.ResetAsync();
         var window = TestEnv.Get<MainWindow>();
         window.Show();
         var frame = window.FindControl<ContentControl>("ContentFrame")!;
+        await TestEnv.WaitUntil(() => frame.Content is DesignListPage);
         var nav = window.FindControl<FANavigationView>("NavigationView")!;
         var items = nav.MenuItems.Concat(nav.FooterMenuItems).Cast<FANavigationViewItem>().ToList();
 
