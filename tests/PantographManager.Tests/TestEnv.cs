@@ -52,7 +52,11 @@ public static class TestEnv
         _stub = Process.Start(new ProcessStartInfo("dotnet", [stubDll, "--urls", StubBaseUrl]) { RedirectStandardOutput = true });
         // Its request log is read and dropped, so a full pipe never stalls it.
         _stub!.BeginOutputReadLine();
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => _stub?.Kill();
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            _stub?.Kill();
+            try { Directory.Delete(DataHome, recursive: true); } catch (IOException) { }
+        };
     }
 
     public static string RepoRoot
