@@ -207,7 +207,7 @@ public class DesignScanner : IDesignScanner
         results.Add(new ScannedDesign
         {
             PatternName = patternName,
-            EmbeddedName = metadata?.EmbeddedName,
+            EmbeddedName = metadata?.EmbeddedName ?? string.Empty,
             DesignerName = metadata?.DesignerName ?? parsedDirName.DesignerName,
             ProductCode = metadata?.ProductCode ?? parsedDirName.ProductCode,
             Copyright = metadata?.Copyright,
@@ -322,7 +322,7 @@ public class DesignScanner : IDesignScanner
                 results.Add(new ScannedDesign
                 {
                     PatternName = patternName,
-                    EmbeddedName = metadata?.EmbeddedName,
+                    EmbeddedName = metadata?.EmbeddedName ?? string.Empty,
                     DesignerName = metadata?.DesignerName ?? parsedEntryName.DesignerName,
                     ProductCode = metadata?.ProductCode ?? parsedEntryName.ProductCode,
                     Copyright = metadata?.Copyright,
@@ -366,7 +366,7 @@ public class DesignScanner : IDesignScanner
             results.Add(new ScannedDesign
             {
                 PatternName = patternName,
-                EmbeddedName = metadata?.EmbeddedName,
+                EmbeddedName = metadata?.EmbeddedName ?? string.Empty,
                 DesignerName = metadata?.DesignerName ?? parsedZipName.DesignerName,
                 ProductCode = metadata?.ProductCode ?? parsedZipName.ProductCode,
                 Copyright = metadata?.Copyright,

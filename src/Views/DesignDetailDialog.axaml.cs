@@ -9,7 +9,7 @@ namespace telmerel.PantographManager.Views;
 public partial class DesignDetailDialog : Window
 {
     /// <summary>
-    /// Two Close paths: Save returns true after SaveCommand runs from its binding, Close returns
+    /// Two Close paths: Save returns true after SaveCommand has run, Close returns
     /// false; the caller reads this result from ShowDialog.
     /// </summary>
     public DesignDetailDialog(DesignDetailViewModel viewModel)
@@ -49,8 +49,10 @@ public partial class DesignDetailDialog : Window
         }
     }
 
-    private void OnSaveClick(object? sender, RoutedEventArgs e)
+    private async void OnSaveClick(object? sender, RoutedEventArgs e)
     {
+        if (DataContext is DesignDetailViewModel vm)
+            await vm.SaveCommand.ExecuteAsync(null);
         Close(true);
     }
 

@@ -56,6 +56,9 @@ public class ScanTests
             DesignFiles.Folder(root, name, name);
         DesignFiles.Folder(root, "Zeta", "Zeta");
         TestEnv.AddDesign("Zeta");
+        // Design files without :NAME or :COMMENT give no embedded metadata; the cap skips one at most.
+        foreach (var name in new[] { "Alpha", "Beta" })
+            File.WriteAllText(Path.Combine(root, name, name + ".ssd"), "garbage");
         File.WriteAllText(Path.Combine(root, "Broken.zip"), "not a zip");
         var page = TestEnv.Get<ScanPageViewModel>();
         page.ScanCommand.Execute(null);
@@ -72,6 +75,7 @@ public class ScanTests
         Assert.Equal("Imported 3 designs, 1 already existed, 1 skipped — trial limit of 5.", page.StatusText);
         using var db = TestEnv.Db();
         Assert.Equal(5, await db.DesignEntries.CountAsync());
+        Assert.Contains(await db.DesignEntries.Where(d => d.EmbeddedName == "").Select(d => d.PatternName).ToListAsync(), n => n is "Alpha" or "Beta");
 
         await page.ImportSelectedCommand.ExecuteAsync(null);
         Assert.Equal("Trial limit reached (5 designs). No designs imported.", page.StatusText);

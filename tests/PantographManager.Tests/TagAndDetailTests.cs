@@ -3,6 +3,7 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.VisualTree;
 using telmerel.PantographManager.Views;
 using Microsoft.EntityFrameworkCore;
@@ -74,8 +75,8 @@ public class TagAndDetailTests
         var dialog = window.OwnedWindows.OfType<DesignDetailDialog>().Single();
         var detail = (DesignDetailViewModel)dialog.DataContext!;
         detail.DesignerName = "Jane Doe";
-        await detail.SaveCommand.ExecuteAsync(null);
-        dialog.Close();
+        // Save's Click, raised as the button raises it before any command it is bound to.
+        dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "SaveButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
         await TestEnv.WaitUntil(() => page.Designs.SingleOrDefault()?.DesignerName == "Jane Doe");
         window.Hide();
