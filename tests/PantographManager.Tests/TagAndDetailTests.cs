@@ -75,7 +75,7 @@ public class TagAndDetailTests
         var dialog = window.OwnedWindows.OfType<DesignDetailDialog>().Single();
         var detail = (DesignDetailViewModel)dialog.DataContext!;
         detail.DesignerName = "Jane Doe";
-        // Save's Click, raised as the button raises it before any command it is bound to.
+        // Save's Click, raised as the button raises it on a press.
         dialog.GetVisualDescendants().OfType<Button>().Single(b => b.Name == "SaveButton").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
         await TestEnv.WaitUntil(() => page.Designs.SingleOrDefault()?.DesignerName == "Jane Doe");
