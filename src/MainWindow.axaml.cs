@@ -17,6 +17,8 @@ public partial class MainWindow : Window
 
     private readonly INavigationService _navigationService;
     private readonly ISettingsService _settingsService;
+    // Counts the notifications shown, so a hide timer knows whether a newer one replaced its own.
+    private int _notificationCount;
 
     public MainWindow(
         INavigationService navigationService,
@@ -127,9 +129,13 @@ public partial class MainWindow : Window
         NotificationBar.Background = new Avalonia.Media.SolidColorBrush(color);
         NotificationBar.IsVisible = true;
 
-        // Each call schedules its own hide, so an earlier timer can hide a newer notification
-        // before its duration ends.
+        // Each call schedules its own hide, which leaves the bar alone once a newer notification
+        // has been shown, so that one stays for its own duration.
+        var shown = ++_notificationCount;
         Task.Delay(duration).ContinueWith(_ =>
-            Dispatcher.UIThread.Post(() => NotificationBar.IsVisible = false));
+            Dispatcher.UIThread.Post(() =>
+            {
+                if (shown == _notificationCount) NotificationBar.IsVisible = false;
+            }));
     }
 }

@@ -26,6 +26,7 @@ public class RateLimiter
             cancellationToken.ThrowIfCancellationRequested();
 
             await _semaphore.WaitAsync(cancellationToken);
+            var held = true;
             try
             {
                 PruneExpired();
@@ -43,6 +44,7 @@ public class RateLimiter
                 if (waitTime > TimeSpan.Zero)
                 {
                     _semaphore.Release();
+                    held = false;
                     await Task.Delay(waitTime, cancellationToken);
                     continue;
                 }
@@ -53,9 +55,9 @@ public class RateLimiter
             }
             finally
             {
-                // Releases only if still held, because the wait branch already released it before
-                // sleeping.
-                if (_semaphore.CurrentCount == 0)
+                // Releases only if this caller still holds it, because the wait branch already
+                // released it before sleeping and another caller may hold it now.
+                if (held)
                     _semaphore.Release();
             }
         }

@@ -259,9 +259,9 @@ public class DesignScanner : IDesignScanner
 
                 if (subDir != null)
                 {
-                    // A plain prefix match, case-sensitive, so a subfolder whose name extends
-                    // another's also matches.
-                    imageEntries = imageEntries.Where(e => e.FullName.StartsWith(subDir));
+                    // A case-sensitive prefix match on the subfolder with its slash, so a
+                    // subfolder whose name extends another's does not match.
+                    imageEntries = imageEntries.Where(e => e.FullName.StartsWith(subDir == "" ? "" : subDir + "/"));
                 }
                 
                 var tempDir = Path.Combine(Path.GetTempPath(), "telmerel.PantographManager", "previews");
@@ -270,15 +270,11 @@ public class DesignScanner : IDesignScanner
                 
                 foreach (var entry in imageEntries)
                 {
-                    // Entries sharing a file name in different folders map to one temp file, and
-                    // the first extracted copy is reused for all of them.
-                    var tempPath = Path.Combine(tempDir, Path.GetFileNameWithoutExtension(zipPath) + "_" + entry.Name);
-                    // A cached file from an earlier run is reused without checking that it still
-                    // matches the archive.
-                    if (!File.Exists(tempPath))
-                    {
-                        try { entry.ExtractToFile(tempPath, overwrite: true); } catch { continue; }
-                    }
+                    // Named after the entry's whole path, so entries sharing a file name in
+                    // different folders get their own temp files, and extracted anew each time so
+                    // a changed archive is not shown from an older copy.
+                    var tempPath = Path.Combine(tempDir, Path.GetFileNameWithoutExtension(zipPath) + "_" + entry.FullName.Replace('/', '_').Replace('\\', '_'));
+                    try { entry.ExtractToFile(tempPath, overwrite: true); } catch { continue; }
                     results.Add(tempPath);
                 }
                 
@@ -313,7 +309,7 @@ public class DesignScanner : IDesignScanner
                 var previewImage = FindPreviewImageInZipSubdir(archive, subDir);
                 
                 // An .ssd at the archive root gives an empty subDir, which matches every entry.
-                var hasVideo = archive.Entries.Any(e => e.FullName.StartsWith(subDir) && e.Name.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase));
+                var hasVideo = archive.Entries.Any(e => e.FullName.StartsWith(subDir == "" ? "" : subDir + "/") && e.Name.EndsWith(".mp4", StringComparison.OrdinalIgnoreCase));
                 
                 // The bar-separated form is what ListImagesInSource splits apart again.
                 var combinedSourcePath = Path.GetRelativePath(rootPath, zipPath) + "|" + subDir;
@@ -413,14 +409,14 @@ public class DesignScanner : IDesignScanner
     private static ZipArchiveEntry? FindPreviewImageInZipSubdir(ZipArchive archive, string subDir)
     {
         return archive.Entries
-            .Where(e => e.FullName.StartsWith(subDir) && !e.FullName.Contains("__MACOSX"))
+            .Where(e => e.FullName.StartsWith(subDir == "" ? "" : subDir + "/") && !e.FullName.Contains("__MACOSX"))
             .FirstOrDefault(e => ImageExtensions.Any(ext =>
                 e.Name.EndsWith(ext, StringComparison.OrdinalIgnoreCase)));
     }
 
     /// <summary>
-    /// Extracts into a shared temp folder named "&lt;zip name&gt;_&lt;entry name&gt;", and an
-    /// existing file is returned as is.
+    /// Extracts into a shared temp folder as "&lt;zip name&gt;_&lt;entry path&gt;", with the
+    /// entry's folders joined by underscores, overwriting an earlier copy.
     /// </summary>
     private static string? ExtractPreviewToTemp(ZipArchive archive, ZipArchiveEntry? imageEntry, string zipPath)
     {
@@ -431,18 +427,15 @@ public class DesignScanner : IDesignScanner
         Directory.CreateDirectory(tempDir);
 
         var tempPath = Path.Combine(tempDir,
-            Path.GetFileNameWithoutExtension(zipPath) + "_" + imageEntry.Name);
+            Path.GetFileNameWithoutExtension(zipPath) + "_" + imageEntry.FullName.Replace('/', '_').Replace('\\', '_'));
 
-        if (!File.Exists(tempPath))
+        try
         {
-            try
-            {
-                imageEntry.ExtractToFile(tempPath, overwrite: true);
-            }
-            catch
-            {
-                return string.Empty;
-            }
+            imageEntry.ExtractToFile(tempPath, overwrite: true);
+        }
+        catch
+        {
+            return string.Empty;
         }
 
         return tempPath;

@@ -98,7 +98,9 @@ public class MigrationService : IMigrationService
             ct.ThrowIfCancellationRequested();
             var relativePath = Path.GetRelativePath(sourceDir, file);
             progress?.Report(new MigrationProgress("Exporting: " + relativePath, (double)currentStep / totalSteps * 100));
-            archive.CreateEntryFromFile(file, $"designs/{relativePath}");
+            // Zip entry names use forward slashes, so a bundle made on Windows unpacks into
+            // folders elsewhere too.
+            archive.CreateEntryFromFile(file, $"designs/{relativePath.Replace(Path.DirectorySeparatorChar, '/')}");
             currentStep++;
         }
 

@@ -79,7 +79,7 @@ public class WixMediaService : IWixMediaService
     /// </summary>
     private static string GetMimeType(string filePath)
     {
-        var ext = Path.GetExtension(filePath).ToLower();
+        var ext = Path.GetExtension(filePath).ToLowerInvariant();
         return ext switch
         {
             ".png" => "image/png",

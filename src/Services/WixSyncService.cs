@@ -54,11 +54,13 @@ public class WixSyncService : IWixSyncService
             .Include(d => d.DesignTags).ThenInclude(dt => dt.Tag)
             .ToListAsync(ct);
 
-        // ToDictionary throws on a duplicate key, so two local rows sharing a WixItemId, or
-        // pattern names equal ignoring case, make the whole pull fail before anything is saved.
+        // Two local rows sharing a WixItemId, or pattern names equal ignoring case, keep the first
+        // one met. Only rows not yet linked to a Wix item can be matched by name.
         var byWixId = localEntries.Where(e => !string.IsNullOrEmpty(e.WixItemId))
-            .ToDictionary(e => e.WixItemId!);
-        var byName = localEntries.ToDictionary(e => e.PatternName, StringComparer.OrdinalIgnoreCase);
+            .GroupBy(e => e.WixItemId!).ToDictionary(g => g.Key, g => g.First());
+        var byName = localEntries.Where(e => string.IsNullOrEmpty(e.WixItemId))
+            .GroupBy(e => e.PatternName, StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
 
         // 3. Load tag map once — merge operations use cache to avoid N+1 queries
         var allTags = await db.Tags.ToListAsync(ct);
@@ -95,13 +97,16 @@ public class WixSyncService : IWixSyncService
                 byWixId.TryGetValue(wixId, out localMatch);
 
             // The name fallback links a local row made before it had a Wix id; the row then takes
-            // that id below unless it already has one.
-            if (localMatch == null)
-                localMatch = byName.GetValueOrDefault(patternName);
+            // that id below, and leaves the fallback so no other item of that name takes it.
+            if (localMatch == null && byName.Remove(patternName, out var unlinked))
+                localMatch = unlinked;
 
-            // The hash covers the whole item as serialized, so any field change, including ones
-            // not mapped, counts as a Wix-side change.
-            var wixHash = ComputeHash(wixItem);
+            // The hash covers the mapped fields in the order a push sends them, so a push and the
+            // next pull of the unchanged item give the same hash, and a change to any of them
+            // counts as a Wix-side change.
+            var wixHash = ComputeHash(new[] { fields.PatternName, fields.Designer, fields.Tags, fields.MainImage, fields.ImageAltText }
+                .Where(k => !string.IsNullOrEmpty(k) && wixItem.ContainsKey(k)).Distinct()
+                .ToDictionary(k => k, k => wixItem[k]));
 
             if (localMatch == null)
             {
@@ -247,8 +252,8 @@ public class WixSyncService : IWixSyncService
         // Mark as uploaded
         local.UploadStatus = UploadStatus.Uploaded;
         var json = JsonSerializer.SerializeToUtf8Bytes(data);
-        // This hashes the pushed fields only, while a pull hashes the whole Wix item, so the next
-        // pull will likely see a hash change and overwrite name, designer and image from Wix.
+        // This hashes the pushed fields, as a pull hashes the same fields of the Wix item, so the
+        // next pull sees a change only when the item was changed on Wix.
         local.WixDataHash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(json));
         // LastSyncedAt is set after any local edit time, so the row stops counting as dirty.
         local.LastSyncedAt = DateTime.UtcNow;

@@ -76,13 +76,15 @@ public partial class DesignDetailViewModel : ObservableObject
     private async Task SaveAsync()
     {
         using var db = await _dbFactory.CreateDbContextAsync();
-        // Only name, designer and product code are written back; the other edited fields are
-        // loaded but not saved here.
         var d = await db.DesignEntries.FindAsync(DesignId);
         if (d == null) return;
         d.PatternName = PatternName;
+        d.EmbeddedName = EmbeddedName ?? string.Empty;
         d.DesignerName = DesignerName;
         d.ProductCode = ProductCode;
+        d.Copyright = Copyright;
+        d.Vendor = Vendor;
+        d.Website = Website;
         d.LocalModifiedAt = DateTime.UtcNow;
         await db.SaveChangesAsync();
     }

@@ -63,8 +63,9 @@ public partial class ScanPageViewModel : ObservableObject
 
         try
         {
-            // The second continuation runs whether the first one succeeds or fails. The catch
-            // below only sees exceptions thrown before the continuations are attached.
+            // The second continuation runs whether the first one succeeds or fails, and shows the
+            // failure of the scan or of reading its results. The catch below only sees
+            // exceptions thrown before the continuations are attached.
             _scanner.ScanDirectoryStreamAsync(sourceDir, Progress,CancellationToken.None)
                 .ContinueWith(x =>
                 {
@@ -82,7 +83,11 @@ public partial class ScanPageViewModel : ObservableObject
                     Progress.Report(
                         $"Found {total} designs ({alreadyImported} imported, {withErrors} errors)."
                     );
-                }).ContinueWith(t=>ScanStatus.Report(false));              
+                }).ContinueWith(t=>
+                {
+                    if (t.Exception != null) Progress.Report($"Error scanning: {t.Exception.GetBaseException().Message}");
+                    ScanStatus.Report(false);
+                });
         }
         catch (Exception ex)
         {

@@ -165,7 +165,7 @@ public partial class SettingsPageViewModel : ObservableObject
             Save();
             // A page size of 1 keeps the test request small. Only TotalCount is shown, and it
             // covers the whole collection, not just the returned item.
-            var result = await _wixDataService.QueryItemsAsync(CollectionId, 1);
+            var result = await _wixDataService.QueryItemsAsync(CollectionId.Trim(), 1);
             ConnectionStatus = $"Connected! Collection has {result.TotalCount} items.";
         }
         catch (Exception)
@@ -382,7 +382,7 @@ public partial class SettingsPageViewModel : ObservableObject
             // Discovery uses the stored credentials, so unsaved edits must be written out first,
             // just as in TestConnectionAsync.
             Save(); // save credentials first
-            var fields = await _wixDataService.DiscoverFieldsAsync(CollectionId);
+            var fields = await _wixDataService.DiscoverFieldsAsync(CollectionId.Trim());
             foreach (var f in fields)
             {
                 DiscoveredFields.Add(new DiscoveredFieldItem(f.FieldId, f.DisplayName, f.FieldType));
@@ -560,29 +560,35 @@ public partial class SettingsPageViewModel : ObservableObject
     private void OpenGettingStarted()
     {
         var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-        var pdfStream = assembly.GetManifestResourceStream("PantographManager.Assets.GettingStarted.pdf");
+        using var pdfStream = assembly.GetManifestResourceStream("PantographManager.Assets.GettingStarted.pdf");
         if (pdfStream is null)
         {
             GuideStatus = "Getting Started guide is not available in this build.";
             return;
         }
 
-        // A fixed temp filename means each call overwrites the previous copy, and File.Create
-        // throws if the PDF viewer still holds that file locked.
+        // A fixed temp filename means each call overwrites the previous copy. File.Create throws
+        // if the PDF viewer still holds that file locked, which is shown in the status line.
         var tempPath = System.IO.Path.Combine(
             System.IO.Path.GetTempPath(), "PantographManager-GettingStarted.pdf");
-        // The resource is copied to disk because the shell can only open a file path, not an
-        // embedded stream.
-        using (var fileStream = System.IO.File.Create(tempPath))
-            pdfStream.CopyTo(fileStream);
-        pdfStream.Dispose();
-
-        // UseShellExecute lets the OS open the file with its default PDF handler.
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+        try
         {
-            FileName = tempPath,
-            UseShellExecute = true
-        });
+            // The resource is copied to disk because the shell can only open a file path, not an
+            // embedded stream.
+            using (var fileStream = System.IO.File.Create(tempPath))
+                pdfStream.CopyTo(fileStream);
+
+            // UseShellExecute lets the OS open the file with its default PDF handler.
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
+            {
+                FileName = tempPath,
+                UseShellExecute = true
+            });
+        }
+        catch (Exception ex)
+        {
+            GuideStatus = "Could not open the Getting Started guide: " + ex.Message;
+        }
     }
 
     [RelayCommand]

@@ -107,6 +107,7 @@ public partial class SyncPageViewModel : ObservableObject
         // Clears conflicts from any earlier run before pulling, so the list and ConflictCount only
         // reflect this sync.
         Conflicts.Clear();
+        ConflictCount = 0;
         try
         {
             var progress = new Progress<SyncProgress>(p =>
@@ -186,10 +187,18 @@ public partial class SyncPageViewModel : ObservableObject
         if (string.IsNullOrEmpty(creds.CollectionId)) return;
         using var db = await _dbFactory.CreateDbContextAsync();
         var entry = await db.FindAsync<DesignEntry>(conflict.DesignId);
-        if (entry != null)
-            await _syncService.PushItemAsync(creds.CollectionId, entry);
-        // A failed push throws before this line, so the conflict is removed only after a
-        // successful send or a missing row.
+        try
+        {
+            if (entry != null)
+                await _syncService.PushItemAsync(creds.CollectionId, entry);
+        }
+        catch (Exception ex)
+        {
+            // A failed push returns here with its message, so the conflict is removed only after
+            // a successful send or a missing row.
+            StatusText = $"Keep local failed: {ex.Message}";
+            return;
+        }
         Conflicts.Remove(conflict);
         // Recounts from the list rather than decrementing, so the counter stays equal to the rows
         // shown.

@@ -17,6 +17,11 @@ namespace telmerel.PantographManager.ViewModels
         /// </summary>
         private readonly IDbContextFactory<PantographDbContext> _dbFactory;
 
+        // Numbers of the latest tags and designs loads; an older load finds a newer number and
+        // leaves its list to it.
+        private int _tagsLoad;
+        private int _designsLoad;
+
         public ObservableCollection<TagCategory> Categories { get; } = new();
 
         [ObservableProperty] private TagCategory? _selectedCategory;
@@ -47,21 +52,23 @@ namespace telmerel.PantographManager.ViewModels
                 .OrderBy(c => c.SortOrder)
                 .ToListAsync();
 
-            // The collection is rebuilt with new instances on every load. SelectedCategory may
-            // still hold an object from an earlier load.
+            // The collection is rebuilt with new instances on every load, so the category
+            // selected before is selected again by its id among them.
+            var selectedId = SelectedCategory?.Id;
             Categories.Clear();
             foreach (var c in cats)
                 Categories.Add(c);
 
-            // Select first category if nothing selected
-            if (SelectedCategory == null && Categories.Count > 0)
-                SelectedCategory = Categories[0];
+            // Select the first category if none was selected or it is gone
+            if (Categories.Count > 0)
+                SelectedCategory = Categories.FirstOrDefault(c => c.Id == selectedId) ?? Categories[0];
         }
 
         partial void OnSelectedCategoryChanged(TagCategory? value)
         {
             // The returned task is not awaited, so this handler returns before the tags finish
-            // loading. Each category change starts a new load.
+            // loading. Each category change starts a new load, and only the latest one fills
+            // the list.
             LoadFilteredTagsAsync();
         }
 
@@ -131,6 +138,7 @@ namespace telmerel.PantographManager.ViewModels
 
         private async Task LoadFilteredTagsAsync()
         {
+            var load = ++_tagsLoad;
             FilteredTags.Clear();
             // Clearing the selection also runs OnSelectedTagChanged. That empties EditTagName and
             // TaggedDesigns, so no stale tag details stay on screen.
@@ -145,6 +153,9 @@ namespace telmerel.PantographManager.ViewModels
                 .OrderBy(t => t.Name)
                 .ToListAsync();
 
+            // A later category change started its own load, which fills the list instead.
+            if (load != _tagsLoad)
+                return;
             foreach (var t in tags)
                 FilteredTags.Add(t);
         }
@@ -238,6 +249,13 @@ namespace telmerel.PantographManager.ViewModels
             var tag = await db.Tags.FindAsync(SelectedTag.Id);
             if (tag != null)
             {
+                // Designs that lose the tag are marked out of sync, as on rename.
+                foreach (var design in await db.DesignTags.Where(dt => dt.TagId == tag.Id).Select(dt => dt.DesignEntry)
+                             .Where(d => d.UploadStatus == UploadStatus.Uploaded).ToListAsync())
+                {
+                    design.UploadStatus = UploadStatus.OutOfSync;
+                    design.LocalModifiedAt = System.DateTime.UtcNow;
+                }
                 db.Tags.Remove(tag);
                 await db.SaveChangesAsync();
             }
@@ -251,6 +269,7 @@ namespace telmerel.PantographManager.ViewModels
 
         private async Task LoadTaggedDesignsAsync()
         {
+            var load = ++_designsLoad;
             TaggedDesigns.Clear();
 
             if (SelectedTag == null)
@@ -264,6 +283,9 @@ namespace telmerel.PantographManager.ViewModels
                 .OrderBy(d => d.PatternName)
                 .ToListAsync();
 
+            // A later selection started its own load, which fills the list instead.
+            if (load != _designsLoad)
+                return;
             foreach (var d in designs)
                 TaggedDesigns.Add(d);
         }
@@ -273,7 +295,7 @@ namespace telmerel.PantographManager.ViewModels
             // Pre-fills the rename box. It is empty when no tag is selected.
             EditTagName = value?.Name ?? string.Empty;
             // Not awaited, like the category handler. The designs list fills in after the handler
-            // returns.
+            // returns, from the latest load only.
             LoadTaggedDesignsAsync();
         }
     }

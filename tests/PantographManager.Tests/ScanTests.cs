@@ -24,8 +24,8 @@ public class ScanTests
         DesignFiles.Folder(root, "Already", "Already There");
         TestEnv.AddDesign("Already There");
         DesignFiles.Zip(Path.Combine(root, "Duo.zip"),
-            ("Rose/Rose.ssd", DesignFiles.Ssd("Rose", "Zeigler Designs")), ("Rose/Rose.png", ""),
-            ("Tulip/Tulip.ssd", DesignFiles.Ssd("Tulip", "Urban Elementz", "www.urbanelementz.com")));
+            ("Rose/Rose.ssd", DesignFiles.Ssd("Rose", "Zeigler Designs")), ("Rose/preview.png", ""),
+            ("Tulip/Tulip.ssd", DesignFiles.Ssd("Tulip", "Urban Elementz", "www.urbanelementz.com")), ("Tulip/preview.png", ""));
         DesignFiles.Zip(Path.Combine(root, "ABC12345-Single_Feather.zip"), ("x.ssd", "no sections here"), ("x.png", ""));
         File.WriteAllText(Path.Combine(root, "Broken.zip"), "not a zip");
 
@@ -43,9 +43,14 @@ public class ScanTests
         Assert.False(rows["Already There"].IsSelected);
         Assert.Equal(("Duo.zip|Rose", "Zeigler Designs"), (rows["Rose"].SourcePath, rows["Rose"].DesignerName));
         Assert.True(File.Exists(rows["Rose"].PreviewImagePath));
+        Assert.NotEqual(rows["Rose"].PreviewImagePath, rows["Tulip"].PreviewImagePath);
         Assert.Equal("Urban Elementz", rows["Tulip"].Vendor);
         Assert.Equal(("ABC12345", "Single Feather"), (rows["Single Feather"].ProductCode, rows["Single Feather"].PatternName));
         Assert.StartsWith("Cannot read:", rows["Broken"].ScanError);
+
+        TestEnv.Get<ISettingsService>().SetSourceDirectory(Path.Combine(root, "Gone"));
+        page.ScanCommand.Execute(null);
+        await TestEnv.WaitUntil(() => page.StatusText.StartsWith("Error scanning:") && !page.IsScanning);
     }
 
     [AvaloniaFact]

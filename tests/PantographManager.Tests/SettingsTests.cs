@@ -54,6 +54,7 @@ public class SettingsTests
         await TestEnv.AddWixItemAsync(new { patternName = "One" });
         await TestEnv.AddWixItemAsync(new { patternName = "Two" });
         var page = NewPage();
+        page.CollectionId = " " + TestEnv.CollectionId + " ";
 
         await page.TestConnectionCommand.ExecuteAsync(null);
         Assert.Equal("Connected! Collection has 2 items.", page.ConnectionStatus);
@@ -113,6 +114,7 @@ public class SettingsTests
         await TestEnv.ResetAsync();
         var page = NewPage();
         page.FieldPatternName = page.FieldDesigner = page.FieldMainImage = page.FieldImageAltText = page.FieldTags = "";
+        page.CollectionId = " " + TestEnv.CollectionId;
 
         await page.DiscoverFieldsCommand.ExecuteAsync(null);
         Assert.Equal(["patternName", "designerName", "mainImage", "imageAltText", "tags"], page.DiscoveredFields.Select(f => f.FieldId));
@@ -173,6 +175,16 @@ public class SettingsTests
 
         Assert.Equal("", page.GuideStatus);
         Assert.StartsWith("%PDF", File.ReadAllText(tempPath));
+
+        // A copy that can't be written, as when a viewer holds it locked, is reported.
+        File.Delete(tempPath);
+        Directory.CreateDirectory(tempPath);
+        try
+        {
+            page.OpenGettingStartedCommand.Execute(null);
+            Assert.StartsWith("Could not open the Getting Started guide:", page.GuideStatus);
+        }
+        finally { Directory.Delete(tempPath); }
     }
 
     [AvaloniaFact]

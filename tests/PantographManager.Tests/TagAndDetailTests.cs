@@ -25,11 +25,13 @@ public class TagAndDetailTests
         detail.PatternName = "Leaf Swirl II";
         detail.DesignerName = "Jane Doe";
         detail.ProductCode = "ABC12345";
+        (detail.EmbeddedName, detail.Vendor, detail.Copyright, detail.Website) = ("LEAF SWIRL", "Urban Elementz", "(c) 2024", "www.urbanelementz.com");
         await detail.SaveCommand.ExecuteAsync(null);
 
         using var db = TestEnv.Db();
         var saved = await db.DesignEntries.SingleAsync();
         Assert.Equal(("Leaf Swirl II", "Jane Doe", "ABC12345"), (saved.PatternName, saved.DesignerName, saved.ProductCode));
+        Assert.Equal(("LEAF SWIRL", "Urban Elementz", "(c) 2024", "www.urbanelementz.com"), (saved.EmbeddedName, saved.Vendor, saved.Copyright, saved.Website));
         Assert.True(saved.LocalModifiedAt > saved.LastSyncedAt.GetValueOrDefault());
     }
 
@@ -179,10 +181,15 @@ public class TagAndDetailTests
         using (var db = TestEnv.Db())
             Assert.Equal(UploadStatus.OutOfSync, (await db.DesignEntries.SingleAsync()).UploadStatus);
 
+        using (var db = TestEnv.Db())
+            await db.DesignEntries.ExecuteUpdateAsync(s => s.SetProperty(d => d.UploadStatus, UploadStatus.Uploaded));
         page.SelectedTag = page.FilteredTags.Single(t => t.Name == "pinwheels");
         await page.DeleteTagCommand.ExecuteAsync(null);
         Assert.DoesNotContain(page.FilteredTags, t => t.Name == "pinwheels");
         using (var db = TestEnv.Db())
+        {
             Assert.False(await db.DesignTags.AnyAsync());
+            Assert.Equal(UploadStatus.OutOfSync, (await db.DesignEntries.SingleAsync()).UploadStatus);
+        }
     }
 }

@@ -110,7 +110,6 @@ public class WixJobTests
         foreach (var d in new[] { wixOnly, both, localOnly })
             await sync.PushItemAsync(TestEnv.CollectionId, d);
         var page = TestEnv.Get<SyncPageViewModel>();
-        await page.FullSyncCommand.ExecuteAsync(null);
 
         using (var client = TestEnv.Wix())
             foreach (var d in new[] { wixOnly, both })
@@ -132,10 +131,35 @@ public class WixJobTests
         Assert.Equal("Local Edit", items["Local Side"].GetProperty("designerName").GetString());
         Assert.Equal("Wix Edit", items["Both Sides"].GetProperty("designerName").GetString());
 
+        var settings = TestEnv.Get<ISettingsService>();
+        settings.SaveCredentials(new WixCredentials { ApiKey = "wrong-key", SiteId = TestEnv.SiteId, CollectionId = TestEnv.CollectionId });
+        await page.ResolveKeepLocalCommand.ExecuteAsync(conflict);
+        Assert.StartsWith("Keep local failed: Wix update failed (Unauthorized)", page.StatusText);
+        Assert.Single(page.Conflicts);
+
+        settings.SaveCredentials(new WixCredentials { ApiKey = TestEnv.ApiKey, SiteId = TestEnv.SiteId, CollectionId = TestEnv.CollectionId });
         await page.ResolveKeepLocalCommand.ExecuteAsync(conflict);
         Assert.Empty(page.Conflicts);
         items = (await TestEnv.WixItemsAsync()).ToDictionary(i => i.Data.GetProperty("patternName").GetString()!, i => i.Data);
         Assert.Equal("Local Edit", items["Both Sides"].GetProperty("designerName").GetString());
+    }
+
+    [AvaloniaFact]
+    public async Task Full_sync_matches_by_name_only_unlinked_designs_and_takes_names_differing_in_case()
+    {
+        await TestEnv.ResetAsync();
+        var linked = TestEnv.AddDesign("Rose", "Ann");
+        await TestEnv.Get<IWixSyncService>().PushItemAsync(TestEnv.CollectionId, linked);
+        var otherId = await TestEnv.AddWixItemAsync(new { patternName = "Rose", designerName = "Bo" });
+        TestEnv.AddDesign("Tulip");
+        TestEnv.AddDesign("tulip");
+        var page = TestEnv.Get<SyncPageViewModel>();
+
+        await page.FullSyncCommand.ExecuteAsync(null);
+        Assert.Equal("Sync complete. 2 items, 1 new, 0 updated, 0 conflicts.", page.StatusText);
+        Assert.Equal("Ann", (await Stored(linked.Id)).DesignerName);
+        using var db = TestEnv.Db();
+        Assert.Equal("Bo", (await db.DesignEntries.SingleAsync(d => d.WixItemId == otherId)).DesignerName);
     }
 
     [AvaloniaFact]
