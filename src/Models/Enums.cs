@@ -3,7 +3,7 @@ namespace telmerel.PantographManager.Models;
 public enum SourceType
 {
     /// <summary>
-    /// Numeric values are explicit so stored settings keep their meaning if members are reordered.
+    /// Numeric values are explicit so stored designs keep their meaning if members are reordered.
     /// </summary>
     Zip = 0,
     Directory = 1
