@@ -4,7 +4,7 @@ public interface INameParser
 {
     /// <summary>
     /// Splits a file name into design name and designer using the known designer list.
-    /// Never returns null; the design plan is "Unknown" when no known designer ends the name.
+    /// Never returns null; the designer is "Unknown" when no known designer ends the name.
     /// </summary>
     ParsedDesignName Parse(string fileName);
 

@@ -118,13 +118,13 @@ public partial class MetadataExtractor : IMetadataExtractor
     /// <summary>
     /// Builds the metadata from the embedded name and comment lines. The comment format checks run
     /// in order, so a comment mentioning both Urban Elementz and Zeigler is treated as Urban
-    /// Elementz. Design plan falls back to "Unknown".
+    /// Elementz. The designer falls back to "Unknown".
     /// </summary>
     private DesignMetadata ParseCommentLines(string embeddedName, List<string> commentLines)
     {
         string? author = null;
-        string? codedSetName = null;
-        string? designPlan = null;
+        string? vendor = null;
+        string? designerName = null;
         string? website = null;
         string? productCode = null;
 
@@ -152,34 +152,34 @@ public partial class MetadataExtractor : IMetadataExtractor
             // anywhere in the name, not just the end.
             if (embeddedName.Contains("- MQC", StringComparison.OrdinalIgnoreCase))
             {
-                codedSetName = "MQC";
+                vendor = "MQC";
                 patternNameClean = embeddedName
                     .Replace("- MQC", "", StringComparison.OrdinalIgnoreCase).Trim();
-                designPlan = "MQC";
+                designerName = "MQC";
             }
         }
         // Urban Elementz comment format
         else if (IsUrbanElementzComment(commentLines))
         {
-            (author, designPlan, codedSetName, website) = ParseUrbanElementzComment(commentLines);
+            (author, designerName, vendor, website) = ParseUrbanElementzComment(commentLines);
         }
         // Zeigler comment format
         else if (IsZeiglerComment(commentLines))
         {
-            (designPlan, author) = ParseZeiglerComment(commentLines);
+            (designerName, author) = ParseZeiglerComment(commentLines);
         }
         else
         {
             // First comment line is usually the designer/designbook
-            designPlan = commentLines.FirstOrDefault();
+            designerName = commentLines.FirstOrDefault();
         }
 
         // Runs after the product code and MQC handling, so title-casing applies to the name
         // without the code.
         patternNameClean = NormalizePatternName(patternNameClean);
 
-        return new DesignMetadata(embeddedName, patternNameClean, designPlan ?? "Unknown",
-            productCode, author, codedSetName, website);
+        return new DesignMetadata(embeddedName, patternNameClean, designerName ?? "Unknown",
+            productCode, author, vendor, website);
     }
 
     /// <summary>
@@ -194,10 +194,9 @@ public partial class MetadataExtractor : IMetadataExtractor
     }
 
     /// <summary>
-    /// The tuple's second element is assigned to designPlan by the caller, and the coded set is
-    /// always "Urban Elementz".
+    /// The tuple's second element is the designer, and the vendor is always "Urban Elementz".
     /// </summary>
-    private static (string? author, string? designer, string? codedSet, string? www)
+    private static (string? author, string? designer, string? vendor, string? www)
         ParseUrbanElementzComment(List<string> lines)
     {
         string? author = null;
@@ -246,13 +245,13 @@ public partial class MetadataExtractor : IMetadataExtractor
     /// <summary>
     /// Callers must first check IsZeiglerComment; First throws if no line mentions Zeigler.
     /// </summary>
-    private static (string? designPlan, string? author) ParseZeiglerComment(List<string> lines)
+    private static (string? designer, string? author) ParseZeiglerComment(List<string> lines)
     {
-        var designPlanLine = lines.First(l =>
+        var designerLine = lines.First(l =>
             l.Contains("Zeigler", StringComparison.OrdinalIgnoreCase));
         // The author is fixed for this format, whatever the comment says.
         var author = "Jess Zeigler";
-        return (designPlanLine, author);
+        return (designerLine, author);
     }
 
     private static string NormalizePatternName(string name)

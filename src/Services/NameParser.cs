@@ -41,7 +41,7 @@ public partial class NameParser : INameParser
 
         string? productCode = null;
         string? variant = null;
-        string? designPlan = "Unknown";
+        var designerName = "Unknown";
         var remaining = nameWithoutExt;
 
         // Extract product code if present
@@ -56,13 +56,13 @@ public partial class NameParser : INameParser
         foreach (var designer in _knownDesigners)
         {
             // A designer is recognized only after a dash at the very end, e.g. "Leaf - MQC" gives
-            // "Leaf" and design plan "MQC".
+            // "Leaf" and designer "MQC".
             var designerPattern = @"^(.+?)\s*-\s*" + Regex.Escape(designer) + @"$";
             var designerMatch = Regex.Match(remaining, designerPattern, RegexOptions.IgnoreCase);
             if (designerMatch.Success)
             {
                 remaining = designerMatch.Groups[1].Value.Trim();
-                designPlan = designer;
+                designerName = designer;
                 break;
             }
         }
@@ -89,7 +89,7 @@ public partial class NameParser : INameParser
 
         return new ParsedDesignName(
             PatternName: remaining,
-            DesignerName: designPlan ?? "Unknown",
+            DesignerName: designerName,
             ProductCode: productCode,
             Variant: variant
         );
