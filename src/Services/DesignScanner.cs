@@ -56,12 +56,11 @@ public class DesignScanner : IDesignScanner
     {
         // Keyed on pattern name, ignoring case, so two sources yielding the same pattern give only
         // the first one met; subfolders are met before zips.
-        var seenPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var seenPatternNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         using var db = await _dbFactory.CreateDbContextAsync(cancellationToken);
-        // Despite the name, this holds pattern names, and AlreadyImported is decided by an exact,
-        // case-sensitive match against it.
-        var existingPaths = (await db.DesignEntries.Select(d => d.PatternName).ToListAsync(cancellationToken)).ToHashSet();
+        // AlreadyImported is decided by an exact, case-sensitive match against these names.
+        var existingPatternNames = (await db.DesignEntries.Select(d => d.PatternName).ToListAsync(cancellationToken)).ToHashSet();
 
         // The root Images folder is a shared preview store, not a design, and __MACOSX folders are
         // archive metadata, so both are skipped.
@@ -71,14 +70,14 @@ public class DesignScanner : IDesignScanner
 
         // The context is disposed when this method returns, so the iterator must only use the
         // prefetched set and never the database.
-        return EnumerateZips(path, progress, seenPaths, existingPaths, directories, cancellationToken);
+        return EnumerateSources(path, progress, seenPatternNames, existingPatternNames, directories, cancellationToken);
     }
 
-    private IEnumerable<ScannedDesign> EnumerateZips(
+    private IEnumerable<ScannedDesign> EnumerateSources(
         string path,
         IProgress<string>? progress,
-        HashSet<string> seenPaths,
-        HashSet<string> existingPaths,
+        HashSet<string> seenPatternNames,
+        HashSet<string> existingPatternNames,
         System.Collections.Generic.IEnumerable<string> directories,
         CancellationToken cancellationToken)
     {
@@ -96,7 +95,7 @@ public class DesignScanner : IDesignScanner
                 progress?.Report("Scanning directory: " + Path.GetFileName(dir));
                 // A yield cannot sit inside a try with a catch, so results and errors are captured
                 // here and yielded after the block.
-                designs = ScanDirectory(dir, path, existingPaths);
+                designs = ScanDirectory(dir, path, existingPatternNames);
             }
             catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
             {
@@ -119,7 +118,7 @@ public class DesignScanner : IDesignScanner
                 {
                     // Error rows bypass this check, so a failed source never blocks a later one of
                     // the same name.
-                    if (seenPaths.Add(design.PatternName))
+                    if (seenPatternNames.Add(design.PatternName))
                         yield return design;
                 }
             }
@@ -144,7 +143,7 @@ public class DesignScanner : IDesignScanner
 
             try
             {
-                designs = ScanZip(zip, path, existingPaths);
+                designs = ScanZip(zip, path, existingPatternNames);
             }
             catch (Exception ex) when (ex is UnauthorizedAccessException or IOException or InvalidDataException)
             {
@@ -163,7 +162,7 @@ public class DesignScanner : IDesignScanner
             {
                 foreach (var design in designs)
                 {
-                    if (seenPaths.Add(design.PatternName))
+                    if (seenPatternNames.Add(design.PatternName))
                         yield return design;
                 }
             }
@@ -180,7 +179,7 @@ public class DesignScanner : IDesignScanner
     /// A folder always yields exactly one design, using its first .ssd only; with no .ssd every
     /// field comes from the folder name.
     /// </summary>
-    private List<ScannedDesign> ScanDirectory(string dir, string rootPath, HashSet<string> existingPaths)
+    private List<ScannedDesign> ScanDirectory(string dir, string rootPath, HashSet<string> existingPatternNames)
     {
         var results = new List<ScannedDesign>();
 
@@ -217,7 +216,7 @@ public class DesignScanner : IDesignScanner
             PreviewImagePath = PathResolver.MakeRelative(previewImagePath ?? string.Empty, rootPath),
             SourcePath = Path.GetRelativePath(rootPath, dir),
             SourceType = SourceType.Directory,
-            AlreadyImported = existingPaths.Contains(patternName)
+            AlreadyImported = existingPatternNames.Contains(patternName)
         });
 
         return results;
@@ -226,11 +225,11 @@ public class DesignScanner : IDesignScanner
     public async Task<List<ScannedDesign>> ScanZipFileAsync(string zipPath, CancellationToken ct = default)
     {
         using var db = await _dbFactory.CreateDbContextAsync(ct);
-        var existingPaths = (await db.DesignEntries.Select(d => d.PatternName).ToListAsync(ct)).ToHashSet();
+        var existingPatternNames = (await db.DesignEntries.Select(d => d.PatternName).ToListAsync(ct)).ToHashSet();
         // The zip's own folder acts as root, so SourcePath becomes the bare file name and the
         // Images fallback looks beside the zip.
         var rootPath = Path.GetDirectoryName(zipPath)!;
-        return ScanZip(zipPath, rootPath, existingPaths);
+        return ScanZip(zipPath, rootPath, existingPatternNames);
     }
 
     public List<string> ListImagesInSource(string sourcePath, SourceType sourceType)
@@ -284,7 +283,7 @@ public class DesignScanner : IDesignScanner
         }
     }
 
-    private List<ScannedDesign> ScanZip(string zipPath, string rootPath, HashSet<string> existingPaths)
+    private List<ScannedDesign> ScanZip(string zipPath, string rootPath, HashSet<string> existingPatternNames)
     {
         var results = new List<ScannedDesign>();
         using var archive = ZipFile.OpenRead(zipPath);
@@ -328,7 +327,7 @@ public class DesignScanner : IDesignScanner
                     PreviewImagePath = ExtractPreviewToTemp(archive, previewImage, zipPath),
                     SourcePath = combinedSourcePath,
                     SourceType = SourceType.Zip,
-                    AlreadyImported = existingPaths.Contains(patternName)
+                    AlreadyImported = existingPatternNames.Contains(patternName)
                 });
             }
         }
@@ -372,7 +371,7 @@ public class DesignScanner : IDesignScanner
                 PreviewImagePath = previewImagePath ?? string.Empty,
                 SourcePath = Path.GetRelativePath(rootPath, zipPath),
                 SourceType = SourceType.Zip,
-                AlreadyImported = existingPaths.Contains(patternName)
+                AlreadyImported = existingPatternNames.Contains(patternName)
             });
         }
 
