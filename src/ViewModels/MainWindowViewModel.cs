@@ -21,8 +21,8 @@ public partial class MainWindowViewModel : ObservableObject
     {
         _quickImportService = quickImportService;
     }
-	
-	[RelayCommand]
+
+    [RelayCommand]
     private async Task ImportZipAsync()
     {
         // The file picker needs a top-level. If the main window can't be resolved from the service
