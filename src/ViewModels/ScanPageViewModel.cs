@@ -38,35 +38,34 @@ public partial class ScanPageViewModel : ObservableObject
         // The command returns at once without waiting for the scan. It starts on the UI thread, so
         // the progress below posts its reports there in order, while the designs are read off the
         // UI thread in the continuation.
-        ScanAsyncInternal();
+        StartScan();
     }
     
-    private void ScanAsyncInternal()
+    private void StartScan()
     {
         // Progress callbacks are posted to the UI thread because the bound properties are updated
         // there.
-        IProgress<string> Progress = new Progress<string>(msg =>
+        IProgress<string> progress = new Progress<string>(msg =>
         {
             Dispatcher.UIThread.Post(() => StatusText = msg);
-			});
-        IProgress<bool> ScanStatus = new Progress<bool>(stat =>
+        });
+        IProgress<bool> scanStatus = new Progress<bool>(stat =>
         {
             Dispatcher.UIThread.Post(() => IsScanning = stat);
-			});
-		ScanStatus.Report(true);
-			
+        });
+        scanStatus.Report(true);
 
         // Earlier results are cleared before each scan, so repeated scans don't pile up rows.
         ScannedDesigns.Clear();
         var sourceDir = _settingsService.GetSourceDirectory();
-        Progress.Report($"Scanning {sourceDir}...");
+        progress.Report($"Scanning {sourceDir}...");
 
         try
         {
             // The second continuation runs whether the first one succeeds or fails, and shows the
             // failure of the scan or of reading its results. The catch below only sees
             // exceptions thrown before the continuations are attached.
-            _scanner.ScanDirectoryStreamAsync(sourceDir, Progress,CancellationToken.None)
+            _scanner.ScanDirectoryStreamAsync(sourceDir, progress, CancellationToken.None)
                 .ContinueWith(x =>
                 {
                     int total = 0, withErrors = 0, alreadyImported = 0;
@@ -78,21 +77,21 @@ public partial class ScanPageViewModel : ObservableObject
                         total++;
                         if (design.ScanError != null) withErrors++;
                         if (design.AlreadyImported) alreadyImported++;
-                        Progress.Report($"Scanned {total} designs...");
+                        progress.Report($"Scanned {total} designs...");
                     }
-                    Progress.Report(
+                    progress.Report(
                         $"Found {total} designs ({alreadyImported} imported, {withErrors} errors)."
                     );
                 }).ContinueWith(t=>
                 {
-                    if (t.Exception != null) Progress.Report($"Error scanning: {t.Exception.GetBaseException().Message}");
-                    ScanStatus.Report(false);
+                    if (t.Exception != null) progress.Report($"Error scanning: {t.Exception.GetBaseException().Message}");
+                    scanStatus.Report(false);
                 });
         }
         catch (Exception ex)
         {
-            Progress.Report($"Error scanning: {ex.Message}");
-			ScanStatus.Report(false);
+            progress.Report($"Error scanning: {ex.Message}");
+            scanStatus.Report(false);
         }
     }
 
