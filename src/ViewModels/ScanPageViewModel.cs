@@ -127,7 +127,7 @@ public partial class ScanPageViewModel : ObservableObject
 
         if (remainingSlots == 0)
         {
-            StatusText = $"Trial limit reached ({5} designs). No designs imported.";
+            StatusText = $"Trial limit reached ({TrialLimits.MaxDesigns} designs). No designs imported.";
             return;
         }
 
@@ -188,7 +188,7 @@ public partial class ScanPageViewModel : ObservableObject
             $"Imported {imported} design{(imported == 1 ? "" : "s")}"
         };
         if (skipped > 0) parts.Add($"{skipped} already existed");
-        if (limitHit > 0) parts.Add($"{limitHit} skipped — trial limit of {5}");
+        if (limitHit > 0) parts.Add($"{limitHit} skipped — trial limit of {TrialLimits.MaxDesigns}");
 
         StatusText = string.Join(", ", parts) + ".";
     }

@@ -135,7 +135,7 @@ public partial class SyncPageViewModel : ObservableObject
             // When items were skipped for the trial limit, this message reports the skipped count
             // in place of the conflict count.
             StatusText = result.LimitSkipped > 0
-                ? $"Sync complete. {result.Pulled} items, {result.Created} new, {result.Updated} updated — {result.LimitSkipped} skipped (trial limit of {5})."
+                ? $"Sync complete. {result.Pulled} items, {result.Created} new, {result.Updated} updated — {result.LimitSkipped} skipped (trial limit of {TrialLimits.MaxDesigns})."
                 : $"Sync complete. {result.Pulled} items, {result.Created} new, {result.Updated} updated, {result.Conflicts} conflicts.";
         }
         catch (OperationCanceledException) { StatusText = "Sync cancelled."; }
