@@ -237,10 +237,9 @@ public class WixSyncService : IWixSyncService
             }
             catch (HttpRequestException ex) when (ex.Message.Contains("NotFound") || ex.Message.Contains("404"))
             {
-                // Item was deleted from Wix — clear stale ID and create new
+                // Item was deleted from Wix — a new item replaces the stale ID
                 _logger.LogWarning("Wix item {WixItemId} not found, creating new item for {PatternName}",
                     local.WixItemId, local.PatternName);
-                local.WixItemId = null;
                 local.WixItemId = await _wixDataService.CreateItemAsync(collectionId, data, ct);
             }
         }
