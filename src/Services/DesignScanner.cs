@@ -293,9 +293,8 @@ public class DesignScanner : IDesignScanner
                      && !e.FullName.Contains("__MACOSX"))
             .ToList();
 
-        // In effect this is just "more than one .ssd"; a single nested .ssd takes the
-        // whole-archive branch.
-        if ((ssdEntries.Count > 1 || ssdEntries.Any(e => e.FullName.Contains('/') && e.FullName.Split('/').Length > 2)) && ssdEntries.Count > 1)
+        // A single .ssd, nested or not, takes the whole-archive branch.
+        if (ssdEntries.Count > 1)
         {
             foreach (var entry in ssdEntries)
             {
